@@ -1,4 +1,4 @@
-using Weihong.Phoenix.Messaging;
+using Bravevia.Phoenix.Messaging;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
