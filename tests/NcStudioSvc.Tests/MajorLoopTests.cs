@@ -1,0 +1,77 @@
+using System;
+using System.Threading;
+using Bravevia.Phoenix.Messaging;
+using NetMQ;
+using Xunit;
+
+namespace NcStudioSvc.Tests
+{
+    public class MajorLoopTests
+    {
+        [Fact]
+        public void TicksFireAtOneAThirdAndAQuarterOfTheBaseTicks()
+        {
+            using (var application = new SvcApplication())
+            {
+                int inner = 0, tick = 0, idle = 0;
+                var done = new ManualResetEventSlim();
+                var timer = application.MajorTimer;
+                timer.InnerTick += (s, e) => inner++;
+                timer.Tick += (s, e) => tick++;
+                timer.IdleTick += (s, e) =>
+                {
+                    if (++idle < 3) return;
+                    timer.Stop();
+                    done.Set();
+                };
+                timer.Start();
+                Assert.True(done.Wait(10000));
+                Assert.Equal(12, inner);
+                Assert.Equal(4, tick);
+            }
+        }
+
+        [Fact]
+        public void ZeroIntervalIsRefused()
+        {
+            Assert.Throws<ArgumentException>(() => new MajorTimer(new NetMQTimer(50), 50, 0, 150, 200));
+        }
+
+        [Fact]
+        public void MajorCallsRunOnThePollerThread()
+        {
+            using (var application = new SvcApplication())
+            {
+                string thread = null;
+                var nested = false;
+                application.SendMajor(s =>
+                {
+                    thread = Thread.CurrentThread.Name;
+                    application.SendMajor(t => nested = true, null);
+                }, null);
+                Assert.Equal(@"NcCoreThread", thread);
+                Assert.True(nested);
+
+                var gate = new ManualResetEventSlim();
+                var ran = new ManualResetEventSlim();
+                application.PostMajor(s =>
+                {
+                    gate.Wait(5000);
+                    ran.Set();
+                }, null);
+                Assert.False(ran.IsSet);
+                gate.Set();
+                Assert.True(ran.Wait(5000));
+            }
+        }
+
+        [Fact]
+        public void LocalClientLibIsOneMonitoredLocalClient()
+        {
+            var client = Assert.IsAssignableFrom<IMonitoredMQClient>(LocalClientLib.Instance.Client);
+            Assert.Same(LocalClientLib.Instance, LocalClientLib.Instance);
+            Assert.Equal(ConnectionType.Local, client.EndPoint.Type);
+            Assert.Equal(@"NCSTUDIOSVC", client.EndPoint.Identity);
+        }
+    }
+}

@@ -1,0 +1,5 @@
+function OnTimer(interval)
+    local f = io.open("ticks.txt", "a")
+    f:write(interval, "\n")
+    f:close()
+end
