@@ -48,9 +48,13 @@ namespace Bravevia.Phoenix.Framework
 
         public void Initialize() => Log.Information(@"Runtime initialized");
 
+        /// <summary>
+        /// Starts the major timer on the major thread: a timer enabled from another thread is not
+        /// seen by a poller that already waits with no timer due.
+        /// </summary>
         public void Launch()
         {
-            Application.MajorTimer.Start();
+            Application.SendMajor(state => Application.MajorTimer.Start(), null);
             Log.Information(@"Runtime launched");
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Bravevia.Phoenix.Framework;
 using Bravevia.Phoenix.Messaging;
 using NetMQ;
 using Xunit;
@@ -21,10 +22,11 @@ namespace NcStudioSvc.Tests
                 timer.IdleTick += (s, e) =>
                 {
                     if (++idle < 3) return;
-                    timer.Stop();
+                    Runtime.Instance.Terminate();
                     done.Set();
                 };
-                timer.Start();
+                Runtime.Instance.Application = application;
+                Runtime.Instance.Launch();
                 Assert.True(done.Wait(10000));
                 Assert.Equal(12, inner);
                 Assert.Equal(4, tick);
