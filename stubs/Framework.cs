@@ -66,7 +66,7 @@ namespace Bravevia.Phoenix.Framework
     /// <summary>The global object registry; a later add under a name replaces the earlier one.</summary>
     public static class G
     {
-        internal static readonly Dictionary<string, object> Objects = new Dictionary<string, object>();
+        private static readonly Dictionary<string, object> Objects = new Dictionary<string, object>();
 
         public static void AddObject(string name, object obj)
         {
