@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using NetMQ;
@@ -38,21 +39,30 @@ namespace NcStudioSvc
         }
 
         /// <summary>
-        /// Blocks until the callback has run on the poller thread; when already on that thread,
-        /// Execute runs it inline, so this cannot deadlock on itself.
+        /// Blocks until the callback has run on the poller thread, and throws what it threw; when
+        /// already on that thread, Execute runs it inline, so this cannot deadlock on itself.
         /// </summary>
         public void SendMajor(SendOrPostCallback d, object state)
         {
             using (var execute = new AutoResetEvent(false))
             {
+                Exception error = null;
                 Execute(() =>
                 {
-                    d(state);
+                    try
+                    {
+                        d(state);
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
                     
                     execute.Set();
                 });
             
                 execute.WaitOne();
+                if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using Bravevia.Phoenix.Framework;
 using Bravevia.Phoenix.Messaging;
 using NetMQ;
@@ -53,6 +54,9 @@ namespace NcStudioSvc.Tests
                 }, null);
                 Assert.Equal(@"NcCoreThread", thread);
                 Assert.True(nested);
+
+                var failing = Task.Run(() => application.SendMajor(s => throw new InvalidOperationException(), null));
+                Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => failing.Wait(5000)).InnerException);
 
                 var gate = new ManualResetEventSlim();
                 var ran = new ManualResetEventSlim();
