@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Dynamic;
 using System.IO;
+using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -162,17 +164,19 @@ namespace NcStudioSvc
                         return;
                     }
                     var location = registryKey.GetValue(keyValue);
+                    registryKey.Dispose();
                     if (location == null)
                     {
                         Log.Warning(Localizer.LS("Startup.ncCloudAdapterNotInstall", @"云服务未安装！"));
                         return;
                     }
-                    ncCloudAdapterPath = Path.Combine(location.ToString(), "NcCloudAdapterUI.exe");
-                    if (!File.Exists(ncCloudAdapterPath))
+                    var path = Path.Combine(location.ToString(), "NcCloudAdapterUI.exe");
+                    if (!File.Exists(path))
                     {
                         Log.Warning(Localizer.LS("Startup.ncCloudAdapterNotInstall", @"云服务未安装！"));
                         return;
                     }
+                    ncCloudAdapterPath = path;
                 }
                 Process.Start(ncCloudAdapterPath);
             }
@@ -404,16 +408,18 @@ namespace NcStudioSvc
                     Workgroup = "BRAVEVIA";
                 }
 
-                // Takes the first Ethernet adapter with both a unicast address and a gateway; with
-                // none, the three network properties stay null.
+                // Takes the first Ethernet adapter with both an IPv4 unicast address and an IPv4
+                // gateway; with none, the three network properties stay null.
                 foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (ni.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Ethernet) continue;
                     var ipP = ni.GetIPProperties();
-                    if (ipP.UnicastAddresses.Count <= 0 || ipP.GatewayAddresses.Count <= 0) continue;
-                    IPAddress = ipP.UnicastAddresses[0].Address.ToString();
-                    IPv4Mask = ipP.UnicastAddresses[0].IPv4Mask.ToString();
-                    DefaultGateWay = ipP.GatewayAddresses[0].Address.ToString();
+                    var unicast = ipP.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+                    var gateway = ipP.GatewayAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+                    if (unicast == null || gateway == null) continue;
+                    IPAddress = unicast.Address.ToString();
+                    IPv4Mask = unicast.IPv4Mask.ToString();
+                    DefaultGateWay = gateway.Address.ToString();
                     break;
                 }
             }
