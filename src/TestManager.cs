@@ -144,11 +144,7 @@ namespace NcStudioSvc
                 Console.WriteLine(@"程序退出，退出码x：。。。。。。");
             }
 
-            if (Timer != null)
-            {
-                Timer.Dispose();
-                Timer = null;
-            }
+            Interlocked.Exchange(ref Timer, null)?.Dispose();
             Runtime.Instance.Application.SendMajor(Shutdown, ApplicationResult);
         }
 
