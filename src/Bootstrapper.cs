@@ -382,18 +382,18 @@ namespace NcStudioSvc
         {
             if (includeDisplay)
             {
-                NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionFlag.System | NativeMethods.ExecutionFlag.Display | NativeMethods.ExecutionFlag.Continus);
+                NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionFlag.System | NativeMethods.ExecutionFlag.Display | NativeMethods.ExecutionFlag.Continuous);
                 return;
             }
-            NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionFlag.System | NativeMethods.ExecutionFlag.Continus);
+            NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionFlag.System | NativeMethods.ExecutionFlag.Continuous);
         }
 
         /// <summary>
         /// 恢复系统自动睡眠
         /// </summary>
-        protected static void ResotreSleep()
+        protected static void RestoreSleep()
         {
-            NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionFlag.Continus);
+            NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionFlag.Continuous);
         }
 
         /// <summary>

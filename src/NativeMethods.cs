@@ -18,7 +18,7 @@ namespace NcStudioSvc
         {
             System = 0x1,
             Display = 0x2,
-            Continus = 0x80000000
+            Continuous = 0x80000000
         }
 
         [DllImport("kernel32.dll")]

@@ -180,19 +180,19 @@ namespace NcStudioSvc.Diagnostics
         private void UpdateMonitor()
         {
             RequestCount = counterCalculate.Request;
-            RasiePropertyChanged("RequestCount");
+            RaisePropertyChanged("RequestCount");
             ResponseCount = counterCalculate.Response;
-            RasiePropertyChanged("ResponseCount");
+            RaisePropertyChanged("ResponseCount");
             Thoughput = counterCalculate.Throughput;
-            RasiePropertyChanged("Thoughput");
+            RaisePropertyChanged("Thoughput");
             PublishCount = counterCalculate.Publish;
-            RasiePropertyChanged("PublishCount");
+            RaisePropertyChanged("PublishCount");
             TaskQueueCount = counterCalculate.Queue;
-            RasiePropertyChanged("TaskQueueCount");
+            RaisePropertyChanged("TaskQueueCount");
             ClientError = counterCalculate.ClientError;
-            RasiePropertyChanged("ClientError");
+            RaisePropertyChanged("ClientError");
             ServerError = counterCalculate.ServerError;
-            RasiePropertyChanged("ServerError");
+            RaisePropertyChanged("ServerError");
 
             // With no timings, the average, max and min keep the values they last had, even after
             // the data is cleared.
@@ -202,11 +202,11 @@ namespace NcStudioSvc.Diagnostics
             // This is the mean of the per-address averages, not weighted by call count. Address A
             // with 1 call of 100 and address B with 3 calls of 20 give 60, not 40.
             RequestAverage = Convert.ToInt64(CostInfoAggregate?.Average(x => x.Avg));
-            RasiePropertyChanged("RequestAverage");
+            RaisePropertyChanged("RequestAverage");
             RequestMax = CostInfoAggregate.Max(x => x.Max);
-            RasiePropertyChanged("RequestMax");
+            RaisePropertyChanged("RequestMax");
             RequestMin = CostInfoAggregate.Min(x => x.Min);
-            RasiePropertyChanged("RequestMin");
+            RaisePropertyChanged("RequestMin");
         }
         #region Properties
         public int RequestCount { get; set; }
@@ -221,7 +221,7 @@ namespace NcStudioSvc.Diagnostics
         public long RequestMin { get; set; }
         public string State { get; set; }
 
-        private void RasiePropertyChanged(string name)
+        private void RaisePropertyChanged(string name)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
