@@ -155,15 +155,15 @@ namespace NcStudioSvc
                 if (string.IsNullOrWhiteSpace(ncCloudAdapterPath))
                 {
                     // 读取注册表获取安装目录
-                    string keyValue = "InstallLocation";
-                    string sAppleWebService = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A12F97E0-5776-45D8-86BC-182B73B5DC37}_is1\";
-                    var registryKey = Registry.LocalMachine.OpenSubKey(sAppleWebService);
+                    string valueName = "InstallLocation";
+                    string uninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A12F97E0-5776-45D8-86BC-182B73B5DC37}_is1\";
+                    var registryKey = Registry.LocalMachine.OpenSubKey(uninstallKey);
                     if (registryKey == null)
                     {
                         Log.Warning(Localizer.LS("Startup.ncCloudAdapterNotInstall", @"云服务未安装！"));
                         return;
                     }
-                    var location = registryKey.GetValue(keyValue);
+                    var location = registryKey.GetValue(valueName);
                     registryKey.Dispose();
                     if (location == null)
                     {
@@ -413,9 +413,9 @@ namespace NcStudioSvc
                 foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (ni.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Ethernet) continue;
-                    var ipP = ni.GetIPProperties();
-                    var unicast = ipP.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
-                    var gateway = ipP.GatewayAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+                    var ipProperties = ni.GetIPProperties();
+                    var unicast = ipProperties.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+                    var gateway = ipProperties.GatewayAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
                     if (unicast == null || gateway == null) continue;
                     IPAddress = unicast.Address.ToString();
                     IPv4Mask = unicast.IPv4Mask.ToString();

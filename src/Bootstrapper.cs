@@ -184,9 +184,9 @@ namespace NcStudioSvc
                 // Calls non-public AppDomain members to push the new private bin path into the
                 // live assembly probing context; setting the data alone does not affect assemblies
                 // that are already loading.
-                var ccg = typeof(AppDomainSetup).GetMethod(@"UpdateContextProperty", BindingFlags.Static | BindingFlags.NonPublic);
-                var gfc = typeof(AppDomain).GetMethod(@"GetFusionContext", BindingFlags.NonPublic | BindingFlags.Instance);
-                ccg.Invoke(null, new Object[] { gfc.Invoke(AppDomain.CurrentDomain, null), "PRIVATE_BINPATH", privatePath });
+                var updateContextProperty = typeof(AppDomainSetup).GetMethod(@"UpdateContextProperty", BindingFlags.Static | BindingFlags.NonPublic);
+                var getFusionContext = typeof(AppDomain).GetMethod(@"GetFusionContext", BindingFlags.NonPublic | BindingFlags.Instance);
+                updateContextProperty.Invoke(null, new Object[] { getFusionContext.Invoke(AppDomain.CurrentDomain, null), "PRIVATE_BINPATH", privatePath });
             }
             catch (Exception ex)
             {
@@ -221,24 +221,24 @@ namespace NcStudioSvc
             }
 
             //环境变量设置,例如 环境变量+=使用IP设置 -e:_AS_DEBUG_SERVER_IP_=10.0.3.139,
-            foreach (var parg in args)
+            foreach (var arg in args)
             {
-                var spgz = @"-e:";
-                if (parg.Length < spgz.Length)
+                var prefix = @"-e:";
+                if (arg.Length < prefix.Length)
                 {
                     continue;
                 }
 
-                if (!parg.Substring(0, spgz.Length).Equals(spgz))
+                if (!arg.Substring(0, prefix.Length).Equals(prefix))
                 {
                     continue;
                 }
 
                 // Only name=value with exactly one '=' is applied; "-e:A=B=C" is ignored.
-                var naelXP = parg.Substring(spgz.Length).Split('=');
-                if (naelXP.Length == 2)
+                var nameValue = arg.Substring(prefix.Length).Split('=');
+                if (nameValue.Length == 2)
                 {
-                    Environment.SetEnvironmentVariable(naelXP[0], naelXP[1]);
+                    Environment.SetEnvironmentVariable(nameValue[0], nameValue[1]);
                 }
             }
 
@@ -276,21 +276,21 @@ namespace NcStudioSvc
                 return true;
             }
 
-            Process childprocess = null;
+            Process lastProcess = null;
             try
             {
-                childprocess = Process.GetProcessById(processid);
+                lastProcess = Process.GetProcessById(processid);
             }
             catch { }
 
-            if (childprocess == null)
+            if (lastProcess == null)
             {
                 return true;
             }
 
-            childprocess.WaitForExit(3000);
+            lastProcess.WaitForExit(3000);
 
-            if (!childprocess.HasExited)
+            if (!lastProcess.HasExited)
             {
                 return false;
             }
@@ -317,10 +317,10 @@ namespace NcStudioSvc
                 // then exits with code 0.
                 if (args[0].Equals(@"-d", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    var atpey = Runtime.Instance.GetType().Assembly.GetType("Bravevia.Phoenix.Framework.GCollection");
-                    if (atpey != null)
+                    var collectionType = Runtime.Instance.GetType().Assembly.GetType("Bravevia.Phoenix.Framework.GCollection");
+                    if (collectionType != null)
                     {
-                        atpey.GetMethod(@"Collect").Invoke(null, null);
+                        collectionType.GetMethod(@"Collect").Invoke(null, null);
                     }
                     Shutdown(0);
                 }
