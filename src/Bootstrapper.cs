@@ -162,19 +162,17 @@ namespace NcStudioSvc
 
                 oldPath = string.IsNullOrEmpty(oldPath) ? "" : oldPath + ";";
 
-                var searchPath = path;
                 var privatePath = string.Empty;
                 // Subdirectory paths start with the base directory, which ends with a separator;
                 // cutting at its length leaves relative paths such as "bin\x" for the private bin
                 // path.
-                var subIndex = searchPath.Length - 1;
-                var dirs = Directory.GetDirectories(searchPath, @".", SearchOption.AllDirectories);
+                var dirs = Directory.GetDirectories(path, @".", SearchOption.AllDirectories);
                 if (dirs != null)
                 {
                     dirs.ToList().ForEach(item =>
                     {
                         oldPath += item + @"\;";
-                        privatePath += item.Substring(subIndex + 1) + @";";
+                        privatePath += item.Substring(path.Length) + @";";
                     });
                 }
 

@@ -46,8 +46,7 @@ namespace NcStudioSvc
                 }
 
                 bool boolResult;
-                bool tf = bool.TryParse(result[0].ToString(), out boolResult);
-                if (!tf)
+                if (!bool.TryParse(result[0].ToString(), out boolResult))
                 {
                     ApplicationResult = 1;
                     return;
